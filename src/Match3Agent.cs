@@ -187,6 +187,7 @@ public class Match3Agent : Agent, IBoardController
         }
         // Gains are scaled by 0.01, so a total gain of 150 gives a reward of 1.5.
         SetReward(0.01f * totalReward);
+        OnSimulationEnded?.Invoke();
         remainingMoves -= 1;
         OnMovesCountChanged?.Invoke(remainingMoves);
 

@@ -1,0 +1,9 @@
+using System;
+namespace Config
+{
+	[Serializable]
+	public class ConfigModel
+	{
+		public Match3Agent.RewardMode RewardMode;
+	}
+}

@@ -1,0 +1,1 @@
+public enum Match3SensorType { NaiveCNN, Advanced }

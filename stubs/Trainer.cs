@@ -17,7 +17,7 @@ namespace Unity.MLAgents
 {
 	public class Trainer
 	{
-		public static readonly Guid HelperChannel = new Guid("621f0a70-4f87-11ea-a6bf-784f4387d1f7");
+		private static readonly Guid HelperChannel = new Guid("621f0a70-4f87-11ea-a6bf-784f4387d1f7");
 
 		private readonly int maxDecisions;
 		private readonly Random random;

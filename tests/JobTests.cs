@@ -234,7 +234,7 @@ public class JobTests : IDisposable
 		var arrows = Object.FindObjectsOfType<LineRenderer>().Where(line => line.transform.parent == null).ToArray();
 		Assert.Equal(arrows[0].GetPosition(0), arrows[1].GetPosition(0));
 		Assert.Equal(arrows[0].GetPosition(1), arrows[1].GetPosition(1));
-		Assert.Equal(1, arrows[1].transform.GetChild(0).GetComponent<LineRenderer>().positionCount / 3);
+		Assert.Equal(3, arrows[1].transform.GetChild(0).GetComponent<LineRenderer>().positionCount);
 	}
 
 	[Fact]

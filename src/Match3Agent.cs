@@ -75,7 +75,7 @@ public class Match3Agent : Agent, IBoardController
     bool IsInferencing;
     private void Start()
     {
-        IsInferencing = GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly;
+        IsInferencing = GetComponent<BehaviorParameters>().BehaviorType != BehaviorType.Default || !Academy.Instance.IsCommunicatorOn;
     }
     public const int WIDTH = 8;
     public const int HEIGHT = 8;
@@ -122,8 +122,8 @@ public class Match3Agent : Agent, IBoardController
     }
     IEnumerator RequestDecCr()
     {
-        // During training, the first decision waits until the trainer connection is on; inference
-        // runs without waiting for it.
+        // During training, the first decision waits until the trainer connection is on; inference,
+        // heuristic and a run without a trainer go without waiting for it.
         if (!IsInferencing)
         {
             while (!Academy.Instance.IsCommunicatorOn) yield return null;

@@ -52,7 +52,7 @@ namespace Unity.MLAgents
 			}
 			foreach (var agent in agents.ToArray())
 			{
-				if (agent.decisionRequested && (IsCommunicatorOn || Trainer != null && agent.GetComponent<BehaviorParameters>().BehaviorType == BehaviorType.InferenceOnly))
+				if (agent.decisionRequested && (IsCommunicatorOn || Trainer != null && agent.GetComponent<BehaviorParameters>().BehaviorType != BehaviorType.HeuristicOnly))
 				{
 					agent.Decide(Trainer);
 				}

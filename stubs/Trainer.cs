@@ -4,7 +4,7 @@
  * (the helper request). Each decision takes the last helper index that came back on that channel
  * when the mask allows it, else a seeded random allowed action. It prints a line per episode and
  * quits the run when a decision is asked after its maximum. Not connected, with BehaviorType
- * InferenceOnly, the same policy stands in for a model (there is no model file here).
+ * InferenceOnly or Default, the same policy stands in for a model (there is no model file here).
  */
 using System;
 using System.Collections.Generic;

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Logic;
 using Unity.MLAgents;
 using Unity.MLAgents.Actuators;
@@ -252,5 +253,15 @@ public class JobTests : IDisposable
 		Assert.False(Academy.Instance.IsCommunicatorOn);
 		Assert.DoesNotContain("From Python", text);
 		Assert.Contains("Episode 1: 15 steps", text);
+
+		// A Default agent without a trainer plays too; it does not wait for a connection.
+		output.GetStringBuilder().Clear();
+		var run = Task.Run(() => Program.Main(new[] { "agent", "--inference", "--decisions", "15", "BehaviorParameters.BehaviorType=Default" }));
+		if (!run.Wait(TimeSpan.FromSeconds(60)))
+		{
+			Application.Quit();
+		}
+		run.Wait();
+		Assert.Contains("Episode 1: 15 steps", output.ToString());
 	}
 }

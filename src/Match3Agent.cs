@@ -303,8 +303,7 @@ public class Match3Agent : Agent, IBoardController
     /// </summary>
     private async Task<float> GetSimpleGain(GameBoard board, bool hasView, BoardAction move)
     {
-        var cachedScore = board.Score;
-        var previousScore = cachedScore;
+        var previousScore = board.Score;
         if (!board.TrySwap(move.X, move.Y, move.SwipeDirection))
         {
             throw new InvalidOperationException("Invalid Move feeded to Board!");

@@ -54,11 +54,11 @@ namespace View
 			}
 			RegisterPendingAnimation();
 			var seq = DOTween.Sequence();
-			foreach (var worldPos in DropPoints)
+			foreach (var gridPos in DropPoints)
 			{
 				seq
 					.Append(transform.DOMove(GameBoardView
-						.GetGridWorldPosition(worldPos.Item1, worldPos.Item2), EACH_DROP_TIME).SetEase(Ease.Linear));
+						.GetGridWorldPosition(gridPos.Item1, gridPos.Item2), EACH_DROP_TIME).SetEase(Ease.Linear));
 			}
 
 			seq.OnComplete(UnRegisterPendingAnimation);

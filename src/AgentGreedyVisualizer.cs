@@ -139,13 +139,13 @@ public class AgentGreedyVisualizer : MonoBehaviour, IAgentActionReceiver
                 break;
         }
 
-        var leftPos = line.GetPosition(1);
-        var diff = (position - leftPos);
+        var headPos = line.GetPosition(1);
+        var diff = (position - headPos);
         var signVec = Quaternion.AngleAxis(90, Vector3.forward) * diff;
         var childLine = line.transform.GetChild(0).GetComponent<LineRenderer>();
-        childLine.SetPosition(0, leftPos + signVec * OffsetSecondary + diff * OffsetMain);
-        childLine.SetPosition(1, leftPos);
-        childLine.SetPosition(2, leftPos - signVec * OffsetSecondary + diff * OffsetMain);
+        childLine.SetPosition(0, headPos + signVec * OffsetSecondary + diff * OffsetMain);
+        childLine.SetPosition(1, headPos);
+        childLine.SetPosition(2, headPos - signVec * OffsetSecondary + diff * OffsetMain);
     }
 
     private IEnumerator CaptureScreen(TaskCompletionSource<bool> taskSource)

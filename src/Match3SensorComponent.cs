@@ -22,11 +22,11 @@ public class Match3SensorComponent:SensorComponent
 		var sColorsCount = SimplePiece.GetColorsCount();
 		if (SensorType == Match3SensorType.NaiveCNN)
 		{
-			return new int[]{8,8, sColorsCount + 1};
+			return new int[]{Match3Agent.WIDTH, Match3Agent.HEIGHT, sColorsCount + 1};
 		}
 		if (SensorType == Match3SensorType.Advanced)
 		{
-			return new int[]{8,8, sColorsCount + 2};
+			return new int[]{Match3Agent.WIDTH, Match3Agent.HEIGHT, sColorsCount + 2};
 		}
 		throw new NotImplementedException();
 	}

@@ -20,7 +20,7 @@ public class Match3SensorVectorComponent : SensorComponent
 	{
 		var sColorsCount = SimplePiece.GetColorsCount();
 	
-		return new int[] {8 * 8 * (sColorsCount+1)};
+		return new int[] {Match3Agent.WIDTH * Match3Agent.HEIGHT * (sColorsCount+1)};
 	}
 
 	public class Match3VectorSensor : ISensor

@@ -15,7 +15,7 @@ namespace Logic
 	{
 		public int ToMoveIndex(int width, int height)
 		{
-			var vertical = height * (width - 1);
+			var firstVertical = height * (width - 1);
 			switch (SwipeDirection)
 			{
 				case SwipeDirection.Right:
@@ -23,20 +23,20 @@ namespace Logic
 				case SwipeDirection.Left:
 					return Y * (width - 1) + X - 1;
 				case SwipeDirection.Down:
-					return vertical + Y * width + X;
+					return firstVertical + Y * width + X;
 				default:
-					return vertical + (Y - 1) * width + X;
+					return firstVertical + (Y - 1) * width + X;
 			}
 		}
 
 		public static BoardAction FromMoveIndex(int index, int width, int height)
 		{
-			var vertical = height * (width - 1);
-			if (index < vertical)
+			var firstVertical = height * (width - 1);
+			if (index < firstVertical)
 			{
 				return new BoardAction(index % (width - 1), index / (width - 1), SwipeDirection.Right);
 			}
-			return new BoardAction((index - vertical) % width, (index - vertical) / width, SwipeDirection.Down);
+			return new BoardAction((index - firstVertical) % width, (index - firstVertical) / width, SwipeDirection.Down);
 		}
 	}
 }
